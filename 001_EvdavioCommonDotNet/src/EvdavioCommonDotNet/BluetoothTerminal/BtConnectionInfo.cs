@@ -1,0 +1,15 @@
+namespace BTC4148DotNetInterface
+{
+    public class BtConnectionInfo
+    {
+        public string RemoteDeviceBtAddress;
+        public string ProfileText;
+        public string CodecText;
+        public string SampleRate;
+
+        public BtConnectionInfo()
+        {
+
+        }
+    }
+}

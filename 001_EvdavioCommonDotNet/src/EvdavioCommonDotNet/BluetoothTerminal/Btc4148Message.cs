@@ -1,0 +1,8 @@
+namespace BTC4148DotNetInterface
+{
+    public class Btc4148Message
+    {
+        public MessageNumberEnum MessageNumber;
+        public byte[] PayloadBytes;
+    }
+}

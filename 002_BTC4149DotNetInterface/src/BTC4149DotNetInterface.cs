@@ -1,0 +1,22 @@
+namespace BTC4149DotNetInterface
+{
+    public class BtDeviceInfo
+    {
+        public BtDeviceInfo(string macAddress, string friendlyName)
+        {
+            MacAddress = macAddress;
+            FriendlyName = friendlyName;
+        }
+
+        public string MacAddress { get; private set; }
+        public string FriendlyName { get; private set; }
+    }
+
+    public class BtConnectionInfo
+    {
+        public string RemoteDeviceBtAddress;
+        public string ProfileText;
+        public string CodecText;
+        public string SampleRate;
+    }
+}
