@@ -16,7 +16,7 @@ namespace BTC4148DotNetInterface
         /// </summary>
         /// <returns>Instrument information</returns>
         /// 
-        PtdCommonDotNet.PtdInstrumentInfo getInstrumentInfo();
+        EvdavioCommonDotNet.EvdavioInstrumentInfo getInstrumentInfo();
 
         /// <summary>
         /// Returns the serial port the .Net interface uses to communicate with the instrument.

@@ -194,7 +194,7 @@ namespace BTC4149DotNetInterface
 
     public interface IBTC4149DotNetInterface
     {
-        PtdCommonDotNet.PtdInstrumentInfo getInstrumentInfo();
+        EvdavioCommonDotNet.EvdavioInstrumentInfo getInstrumentInfo();
         SerialPort GetInstrumentSerialPort();
         void SaveScreenCaptureToFile(string filename);
         void RestoreFactoryDefaults();

@@ -2,7 +2,7 @@ namespace BTC4149DotNetInterface
 {
     using System;
     using System.Text;
-    using PtdCommonDotNet;
+    using EvdavioCommonDotNet;
     using System.Collections.Generic;
     using System.IO.Ports;
     using System.Drawing;
@@ -22,7 +22,7 @@ namespace BTC4149DotNetInterface
         // constructor inputs 
         private SerialPort _instrumentSerialPort;
 
-        private PtdInstrumentInfo _instrumentInfo;
+        private EvdavioInstrumentInfo _instrumentInfo;
 
         private Dictionary<BTC4149Setting, MessageNumberEnum> _getSettingMap;
         private Dictionary<BTC4149Setting, MessageNumberEnum> _setSettingMap;
@@ -37,7 +37,7 @@ namespace BTC4149DotNetInterface
             _setSettingMap = buildSetSettingMap();
 
             this._instrumentSerialPort = instrumentSerialPort;
-            this._instrumentInfo = PtdInstrumentInfo.readInstrumentInfo(_instrumentSerialPort);
+            this._instrumentInfo = EvdavioInstrumentInfo.readInstrumentInfo(_instrumentSerialPort);
             this._instrumentInfo.InstrumentConnectionNumber = connectionNumber;
 
             // Make sure this instrument is a BTC-4149
@@ -52,8 +52,8 @@ namespace BTC4149DotNetInterface
             _getSettingMap = buildGetSettingMap();
             _setSettingMap = buildSetSettingMap();
 
-            PtdInstrumentDetector instrumentDetector = new PtdInstrumentDetector();
-            SerialPort[] allWindowsDetectedSerialPorts = instrumentDetector.scanForPtdDeviceSerialPorts();
+            EvdavioInstrumentDetector instrumentDetector = new EvdavioInstrumentDetector();
+            SerialPort[] allWindowsDetectedSerialPorts = instrumentDetector.scanForEvdavioDeviceSerialPorts();
 
             // Loop thorugh each serial port in the system, and then read model string from instrument.
             // Determine if detected instrument matches the selected type.
@@ -62,7 +62,7 @@ namespace BTC4149DotNetInterface
                 if (null != serialPort)
                 {
                     // This returned string needs to be in the form ModelString=BTC-4149
-                    string instrumentModelString = PtdInstrumentInfo.getModelString(serialPort);
+                    string instrumentModelString = EvdavioInstrumentInfo.getModelString(serialPort);
                     if (!String.IsNullOrEmpty(instrumentModelString))
                     {
                         // Should be "ModelString=BTC-4149", so make it "BTC-4149"
@@ -74,7 +74,7 @@ namespace BTC4149DotNetInterface
                     if (0 == string.Compare(instrumentModelString, "BTC-4149"))
                     {
                         _instrumentSerialPort = serialPort;
-                        _instrumentInfo = PtdInstrumentInfo.readInstrumentInfo(_instrumentSerialPort);
+                        _instrumentInfo = EvdavioInstrumentInfo.readInstrumentInfo(_instrumentSerialPort);
                         break;
                     }
 
@@ -136,7 +136,7 @@ namespace BTC4149DotNetInterface
         /// Returns with the PTD instrument info structure
         /// </summary>
         /// <returns></returns>
-        public PtdInstrumentInfo getInstrumentInfo()
+        public EvdavioInstrumentInfo getInstrumentInfo()
         {
             return _instrumentInfo;
         }
@@ -225,7 +225,7 @@ namespace BTC4149DotNetInterface
 
         public string GetBtModuleFwVerString()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_FW_VERSION;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_BT_FW_VERSION;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -300,7 +300,7 @@ namespace BTC4149DotNetInterface
 
             if (12 == btAddress.Length)
             {
-                MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_RSSI_LEVEL_DBM;
+                MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_RSSI;
                 char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
                 StringBuilder outboundString = new StringBuilder();
@@ -453,7 +453,7 @@ namespace BTC4149DotNetInterface
         /// </summary>
         public void RestoreFactoryDefaults()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_FACTORY_DEFAULT_SETTINGS;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_RESTORE_FACTORY_DEFAULTS;
             char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -473,7 +473,7 @@ namespace BTC4149DotNetInterface
         /// </summary>
         public void SaveCurrentSettingsAsPowerOnDefaults()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_USE_CURR_SETTINGS_AS_POWERON;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SAVE_DEFAULTS;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -641,7 +641,7 @@ namespace BTC4149DotNetInterface
 
         private void SetScreenCaptureState(bool newState)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_CAPTURE_SCREEN_IMAGE;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_SCREEN_CAPTURE_STATE;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -705,7 +705,7 @@ namespace BTC4149DotNetInterface
         /// <returns></returns>
         private ushort GetPixelValueFromInstrument(int x, int y)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_SCREEN_PIXEL_VALUE;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_SCREEN_PIXEL;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             string xField = x.ToString("D3");
@@ -764,7 +764,7 @@ namespace BTC4149DotNetInterface
                 }
             }            
 
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_TERMINAL_MODE;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_BT_TERMINAL_MODE;
             char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -808,7 +808,7 @@ namespace BTC4149DotNetInterface
         public List<BtDeviceInfo> ScanForBluetoothDevices(int timeout_sec)
         {
             List<BtDeviceInfo> deviceList = new List<BtDeviceInfo>();
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SCAN_PROVIDE_LIST;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_START_BT_INQUIRY;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -829,7 +829,7 @@ namespace BTC4149DotNetInterface
 
         public List<BtConnectionInfo> GetOpenBtConnections()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_ACTIVE_LINK_LIST;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_OPEN_LINK_LIST;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -847,7 +847,7 @@ namespace BTC4149DotNetInterface
         public List<BtDeviceInfo> GetDetectedDevicesList()
         {
             List<BtDeviceInfo> deviceList = new List<BtDeviceInfo>();
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_BT_DEV_LIST;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_DETECTED_DEVICES_LIST;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -904,7 +904,7 @@ namespace BTC4149DotNetInterface
         {
             List<BtDeviceInfo> pairedDevicesList = new List<BtDeviceInfo>();
 
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_BT_PAIRED_DEV;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_PAIR_LIST;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -967,7 +967,7 @@ namespace BTC4149DotNetInterface
 
         public void ClearPairList()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_CLEAR_BT_PAIR_LIST;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_CLEAR_PAIR_LIST;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1147,7 +1147,7 @@ namespace BTC4149DotNetInterface
             int btAddressStrLength = btAddress.Length;
             btAddressStrLength++;
 
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_CONNECT_TO_DEVICE;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_START_BT_CONNECTION;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1248,7 +1248,7 @@ namespace BTC4149DotNetInterface
 
         public void SetA2dpAudioState(OnOffEnum newA2dpAudioState)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_A2DP_INPUT_ENABLED;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_A2DP_AUDIO_STATE;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1277,7 +1277,7 @@ namespace BTC4149DotNetInterface
 
         public void SetHfpAudioState(OnOffEnum newHfpAudioState)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_HFP_INPUT_ENABLED;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_HFP_AUDIO_STATE;
             char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1306,7 +1306,7 @@ namespace BTC4149DotNetInterface
 
         public void SetBluetoothProfileCodec(BluetoothProfile desiredProfile, BluetoothCodec desiredCodec)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_PROFILE_CODEC_CFG;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_PROFILE_CODEC;
             char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1327,7 +1327,7 @@ namespace BTC4149DotNetInterface
 
         public void ResetBluetoothRadio()
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_RESET_BT_RADIO;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_RESET_BT;
             char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
@@ -1421,7 +1421,7 @@ namespace BTC4149DotNetInterface
 
         public void SetManInTheMiddleState(OnOffEnum newMitmState)
         {
-            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_MITM_MODE;
+            MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_MITM_STATE;
             char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
