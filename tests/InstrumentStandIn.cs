@@ -48,6 +48,17 @@ namespace Tests
             return serialPort;
         }
 
+        /* Waits up to ten seconds for the stand-in to print a line that holds the text */
+        public bool Logged(string text)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                lock (Log) { if (Log.Exists(line => line.Contains(text))) return true; }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
         public void Dispose()
         {
             if (!_process.HasExited) Process.Start("kill", "-TERM " + _process.Id).WaitForExit();

@@ -271,8 +271,8 @@ namespace EvdavioInstrumentStandIn
                     break;
                 case 57: s.ScoRole = payload == "2" ? "SLAVE" : "MASTER"; Done(); break;
                 case 58: Send("HFP_SCO_ROLE=" + s.ScoRole); break;
-                case 61: s.HfpMicGain = payload[0]; Done(); break;
-                case 62: Send("HfpMicGain=" + s.HfpMicGain); break;
+                case 59: s.HfpMicGain = payload[0]; Done(); break;
+                case 60: Send("HfpMicGain=" + s.HfpMicGain); break;
                 default: Done(); break;
             }
             return true;
@@ -326,7 +326,7 @@ namespace EvdavioInstrumentStandIn
                 passedOn.Append((char)value);
                 if (updateMode && passedOn.ToString().EndsWith("DFU\r\n")) Console.WriteLine("Bluetooth module DFU started");
             }
-            Console.WriteLine("terminal mode passed on {0} bytes", passedOn.Length);
+            Console.WriteLine("passed on to the Bluetooth link: \"{0}\"", passedOn);
         }
     }
 }

@@ -59,14 +59,14 @@ namespace BTC4148DotNetInterface
                         break;
 
                     case ParserState.RECEVING_PAYLOAD:
-                        if (numBytesReceivedSoFar < numPayloadBytes)
+                        if (numBytesReceivedSoFar < numPayloadBytes && this._receiveBuffer[0] != ':')
                         {
                             payloadBytes.Add(this._receiveBuffer[0]);
                             numBytesReceivedSoFar++;
                         }
-                        else if (numBytesReceivedSoFar >= numPayloadBytes)
+                        else
                         {
-                            if (numBytesReceivedSoFar == numPayloadBytes)
+                            if (numBytesReceivedSoFar == numPayloadBytes || this._receiveBuffer[0] == ':')
                             {
                                 // convert payload array list to command object
                                 recvdMessage.PayloadBytes = (byte[])payloadBytes.ToArray(typeof(byte));

@@ -60,14 +60,14 @@ namespace BTC4149DotNetInterface
                         _parserState = ParserState.RECEVING_PAYLOAD;
                         break;
                     case ParserState.RECEVING_PAYLOAD:
-                        if (payloadBytesReceivedSoFar < numPayloadBytesExpected)
+                        if (payloadBytesReceivedSoFar < numPayloadBytesExpected && _receiveBuffer[0] != ':')
                         {
                             payloadBytesList.Add(_receiveBuffer[0]);
                             payloadBytesReceivedSoFar++;
                         }
                         else
                         {
-                            if (payloadBytesReceivedSoFar == numPayloadBytesExpected) // we've received all of the num payload bytes specified
+                            if (payloadBytesReceivedSoFar == numPayloadBytesExpected || _receiveBuffer[0] == ':') // we've received all of the num payload bytes specified
                             {
                                 // convert the payload bytes to a byte array (kind of annoying ... ArrayList -> byte[],
                                 // but whatever...)
