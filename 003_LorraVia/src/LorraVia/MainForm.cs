@@ -117,6 +117,7 @@ namespace LorraVia
             _evdavioDeviceSerialPort = null;
 
             InitializeComponent();
+            Microsoft.Win32.SystemEvents.SessionEnding += SystemEvents_SessionEnding;
 
             // load embedded assembly(DLL) so exectuable can be run as single file
             AppDomain.CurrentDomain.AssemblyResolve += (sender, eventArgs) =>

@@ -1,0 +1,14 @@
+namespace LorraVia
+{
+    public enum UpdateStateEnum
+    {
+        WaitingForUserToPressUpdateButton,
+        ConnectingToPicBootloader,
+        DownloadingPicFw,
+        DownloadingDspFw,
+        WaitingForReboot,
+        StartingBtDfuMode,
+        DownloadingBtFw,
+        DisplayingFinalUpdateStatusMessage
+    }
+}

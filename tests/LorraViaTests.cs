@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using BQC4149DotNetInterface;
+using LorraVia;
+using SwUpdateApp;
+using Xunit;
+
+namespace Tests
+{
+    public class LorraViaTests
+    {
+        [Fact]
+        public void ComPortInfoListsTheInstrumentsPortWithItsCaption()
+        {
+            using (new InstrumentStandIn("BQC-4149", "/dev/ttyACM0", "--serial 0042"))
+            {
+                COMPortInfo port = COMPortInfo.GetCOMPortsInfo().Single(p => p.Description.StartsWith("EVDAVIO"));
+                Assert.Equal("/dev/ttyACM0", port.Name);
+                Assert.Equal("EVDAVIO BQC-4149 (/dev/ttyACM0)", port.Description);
+            }
+        }
+
+        [Fact]
+        public void Bqc4149ControlReadsTheBtFirmwareVersionAndRefusesABtc4149()
+        {
+            using (var bqc4149 = new InstrumentStandIn("BQC-4149", "/dev/ttyACM0", "--bt-fw 11.1"))
+            using (var btc4149 = new InstrumentStandIn("BTC-4149", "/dev/ttyACM1"))
+            {
+                Assert.Equal("11.1", new BQC4149Control(bqc4149.Open(), 1).GetBtModuleFwVerString());
+                var refused = Assert.Throws<SystemException>(() => new BQC4149Control(btc4149.Open(), 1));
+                Assert.Equal("Detected instrument is not a BQC-4149.", refused.Message);
+            }
+        }
+
+        [Fact]
+        public void MainFormShowsTheBqc4149ItFindsAndEnablesUpdate()
+        {
+            using (new InstrumentStandIn("BQC-4149", "/dev/ttyACM0", "--serial 0042 --fw 4.1 --bt-fw 11.1"))
+            using (var form = new MainForm())
+            {
+                Func<string, Control> find = name => form.Controls.Find(name, true).Single();
+                Assert.Equal("BQC-4149 Instrument Update R1", form.Text);
+                Assert.Equal("BQC-4149", find("textBoxModel").Text);
+                Assert.Equal("0042", find("textBoxSerialNumber").Text);
+                Assert.Equal("4.1", find("textBoxFwVer").Text);
+                Assert.Equal("11.1", find("textBoxBtFwVer").Text);
+                Assert.Equal("4.2", find("textBoxTargetSystemVer").Text);
+                Assert.Equal("11.2", find("textBoxTargetBtFwVer").Text);
+                Assert.True(find("buttonUpdateInstrument").Enabled);
+                Assert.False(find("buttonScanForInstrument").Enabled);
+            }
+        }
+
+        [Fact]
+        public void BootloaderDownloadChecksTheFileThenNeedsAnAnsweringDevice()
+        {
+            var bootloader = new UsbBootloader(0x04D8, 60);
+            using (var progressBar = new ProgressBar())
+            using (var textBox = new TextBox())
+            {
+                Assert.False(bootloader.DownloadHexFile("LorraVia.SystemFirmwareImages.BQC4149.Missing.hex", UsbBootloader.PeregrineMemory.PIC_FLASH, progressBar, textBox));
+                Assert.StartsWith("ERROR - invalid firmware file", textBox.Text);
+
+                Assert.False(bootloader.DownloadHexFile("LorraVia.SystemFirmwareImages.BQC4149.BQC4149SystemFirmware_v4_2.hex", UsbBootloader.PeregrineMemory.PIC_FLASH, progressBar, textBox));
+                Assert.Equal("ERROR - bootloader does not answer.", textBox.Text);
+            }
+        }
+    }
+}
