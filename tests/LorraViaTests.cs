@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BQC4149DotNetInterface;
@@ -36,6 +37,8 @@ namespace Tests
         [Fact]
         public void MainFormShowsTheBqc4149ItFindsAndEnablesUpdate()
         {
+            File.Delete(Path.Combine(Path.GetTempPath(), "EvdavioCsrFw_11_2.dfu"));
+            File.Delete(Path.Combine(Path.GetTempPath(), "EvdavioBcspDfu.exe"));
             using (new InstrumentStandIn("BQC-4149", "/dev/ttyACM0", "--serial 0042 --fw 4.1 --bt-fw 11.1"))
             using (var form = new MainForm())
             {
@@ -49,6 +52,8 @@ namespace Tests
                 Assert.Equal("11.2", find("textBoxTargetBtFwVer").Text);
                 Assert.True(find("buttonUpdateInstrument").Enabled);
                 Assert.False(find("buttonScanForInstrument").Enabled);
+                Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioCsrFw_11_2.dfu")));
+                Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioBcspDfu.exe")));
             }
         }
 
