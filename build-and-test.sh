@@ -1,6 +1,7 @@
 #!/bin/bash
 # Builds everything (the C stand-ins, then the solution) and runs the tests under Mono
-# with the instrument stand-in and the modem-control-line library, under Xvfb when there is no display.
+# with the instrument stand-in and the modem-control-line library, under Xvfb when there is no display, without
+# shadow copies: HidSharp.dll.config and libudevhidraw.so must stay beside HidSharp.dll.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -13,6 +14,6 @@ XUNIT_CONSOLE="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9
 export LD_PRELOAD="$PWD/stubs/bin/libmodemlines.so"
 cd tests/bin/Debug/net48
 if [ -z "${DISPLAY:-}" ]; then
-    exec xvfb-run -a mono "$XUNIT_CONSOLE" Tests.dll "$@"
+    exec xvfb-run -a mono "$XUNIT_CONSOLE" Tests.dll -noshadow "$@"
 fi
-mono "$XUNIT_CONSOLE" Tests.dll "$@"
+mono "$XUNIT_CONSOLE" Tests.dll -noshadow "$@"

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Windows.Forms;
 using BQC4149DotNetInterface;
@@ -54,6 +55,36 @@ namespace Tests
                 Assert.False(find("buttonScanForInstrument").Enabled);
                 Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioCsrFw_11_2.dfu")));
                 Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioBcspDfu.exe")));
+            }
+        }
+
+        [Fact]
+        public void BootloaderProgramsThePicAndDspImagesIntoTheirMemories()
+        {
+            const string picImage = "LorraVia.SystemFirmwareImages.BQC4149.BQC4149SystemFirmware_v4_2.hex";
+            const string dspImage = "LorraVia.SystemFirmwareImages.BQC4149.BQC4149DspFirmware_v4_2.ldr";
+            using (var instrument = new InstrumentStandIn("BQC-4149", "/dev/ttyACM0", "--bootloader-version 2.7"))
+            using (var progressBar = new ProgressBar())
+            using (var textBox = new TextBox())
+            {
+                using (SerialPort serialPort = instrument.Open()) serialPort.Write("#10:");
+                Assert.True(instrument.Logged("ready bootloader"));
+
+                var bootloader = new UsbBootloader(0x04D8, 60);
+                Assert.Equal("2.7", bootloader.GetBootloaderVersion());
+                Assert.True(bootloader.DownloadHexFile(picImage, UsbBootloader.PeregrineMemory.PIC_FLASH, progressBar, textBox));
+                Assert.True(instrument.Logged(string.Format("PIC_FLASH holds {0} bytes, DSP_FLASH holds 0 bytes", DataBytesOf(picImage))));
+                Assert.True(bootloader.DownloadHexFile(dspImage, UsbBootloader.PeregrineMemory.DSP_FLASH, progressBar, textBox));
+                Assert.True(instrument.Logged(string.Format("PIC_FLASH holds {0} bytes, DSP_FLASH holds {1} bytes", DataBytesOf(picImage), DataBytesOf(dspImage))));
+            }
+        }
+
+        /* The count of data bytes in an Intel HEX resource of LorraVia: its data records' byte counts */
+        static int DataBytesOf(string resourceName)
+        {
+            using (var reader = new StreamReader(typeof(MainForm).Assembly.GetManifestResourceStream(resourceName)))
+            {
+                return reader.ReadToEnd().Split('\n').Where(line => line.Length > 8 && line.Substring(7, 2) == "00").Sum(line => Convert.ToInt32(line.Substring(1, 2), 16));
             }
         }
 

@@ -17,7 +17,8 @@ namespace EvdavioBcspDfu
         {
             try
             {
-                string portName = args[0].StartsWith(@"\\.\") ? args[0].Substring(4) : args[0];
+                // LorraVia's \\.\<port>; Mono's Process.Start parses its arguments as a shell does, which leaves \.<port>
+                string portName = args[0].TrimStart('\\', '.');
                 byte[] image = File.ReadAllBytes(args[1]);
                 Console.WriteLine("dfu total bytes = {0}", image.Length);
 

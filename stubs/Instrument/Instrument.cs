@@ -5,8 +5,13 @@
  * The Bluetooth devices nearby and the screen's pixels are the input of whoever starts it:
  *   mono Instrument.exe --model BTC-4149 --port /dev/ttyACM0 [--serial 0001] [--address 0002EB000001]
  *        [--fw 4.1] [--bt-fw 11.1] [--nearby <address>=<name>@<rssi>,...] [--screen <image> [--screen-format 1|2]]
- * It prints "ready" once plugged in and each message it receives; it unplugs on SIGTERM, SIGINT and "#10:"
- * (the instrument would come back as a USB HID bootloader, which these machines can't show).
+ *        [--bootloader-version 1.0]
+ * It prints "ready" once plugged in and each message it receives; it unplugs on SIGTERM and SIGINT.
+ * On "#10:" it leaves the serial line and plugs in as its Microchip USB HID bootloader (VID 0x04D8, PID 60): a
+ * pseudo-terminal linked at /dev/hidraw<n>, its USB identity and report descriptor in /dev/hidraw<n>.usb beside it,
+ * where stubs/udevhidraw.c shows it to HidSharp. It answers the reports that LorraVia's UsbBootloader sends, keeps
+ * what is programmed into its PIC and DSP memories, and on JMP_TO_APP plugs back in as the same serial instrument.
+ * In Bluetooth terminal mode UPDATE, "DFU\r\n" starts the Bluetooth module's DFU: it counts the bytes it is sent.
  */
 using System;
 using System.Collections.Generic;
@@ -55,6 +60,10 @@ namespace EvdavioInstrumentStandIn
     class Instrument
     {
         const byte ESC = 0x1B;
+        const int HID_REPORT_LENGTH = 64;
+        // vendor-defined page: one 64-byte input and one 64-byte output report, no report ID
+        const string BOOTLOADER_REPORT_DESCRIPTOR = "06 00 FF 09 01 A1 01 19 01 29 40 15 00 26 FF 00 75 08 95 40 81 02 19 01 29 40 91 02 C0";
+        static readonly string[] MemoryNames = { "", "PIC_FLASH", "DSP_FLASH" };
         static readonly string[] CodecNames = { "", "SBC", "APTX", "AAC", "MP3", "NB", "WB", "APTXHD" };
         static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
@@ -70,8 +79,12 @@ namespace EvdavioInstrumentStandIn
         readonly List<string> _openLinks = new List<string>();
         bool _screenCaptureOn = false;
 
+        readonly SortedDictionary<uint, byte>[] _memories = { null, new SortedDictionary<uint, byte>(), new SortedDictionary<uint, byte>() };
+
         Process _socat;
         Stream _fromHost, _toHost;
+        readonly List<string> _pluggedInAt = new List<string>();
+        bool _stopped = false;
 
         Instrument(Dictionary<string, string> options)
         {
@@ -111,22 +124,57 @@ namespace EvdavioInstrumentStandIn
             for (int i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = args[i + 1];
 
             var instrument = new Instrument(options);
-            instrument.PlugIn();
             new Thread(() =>
             {
                 UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) });
-                instrument.Unplug(); // Run ends when socat is gone
+                instrument.Unplug(true); // Run ends when socat is gone
             }) { IsBackground = true }.Start();
 
-            instrument.Run();
-            instrument.Unplug();
+            // the serial instrument until "#10:", then its bootloader until JMP_TO_APP, and so on
+            while (instrument.PlugIn() && instrument.Run() && instrument.PlugInAsBootloader() && instrument.RunBootloader()) { }
+            instrument.Unplug(true);
             return 0;
         }
 
-        void PlugIn()
+        /* Plugs in at the port and its by-id link; false once stopped */
+        bool PlugIn()
         {
             if (File.Exists(_port) || Directory.Exists(_port)) throw new IOException(_port + " is in use");
-            _socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + _port + " STDIO")
+            lock (this)
+            {
+                if (_stopped) return false;
+                StartSocat(_port);
+                Directory.CreateDirectory(Path.GetDirectoryName(_byIdLink));
+                File.Delete(_byIdLink);
+                Syscall.symlink(_port, _byIdLink);
+                _pluggedInAt.Add(_byIdLink);
+            }
+            Console.WriteLine("ready {0} {1} {2}", _model, _port, _byIdLink);
+            return true;
+        }
+
+        /* Plugs in as the USB HID bootloader at the first free /dev/hidraw<n>; false once stopped */
+        bool PlugInAsBootloader()
+        {
+            string node;
+            lock (this)
+            {
+                if (_stopped) return false;
+                int number = 0;
+                while (File.Exists("/dev/hidraw" + number) || File.Exists("/dev/hidraw" + number + ".usb")) number++;
+                node = "/dev/hidraw" + number;
+                StartSocat(node);
+                File.WriteAllText(node + ".usb", string.Format("idVendor=04d8\nidProduct=003c\nbcdDevice=0100\nmanufacturer=EVDAVIO\n" +
+                    "product={0} bootloader\nserial={1}\ndescriptor={2}\n", _model, Option("serial", "0001"), BOOTLOADER_REPORT_DESCRIPTOR));
+                _pluggedInAt.Add(node + ".usb");
+            }
+            Console.WriteLine("ready bootloader {0}", node);
+            return true;
+        }
+
+        void StartSocat(string link)
+        {
+            _socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + link + " STDIO")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -134,21 +182,20 @@ namespace EvdavioInstrumentStandIn
             });
             _fromHost = _socat.StandardOutput.BaseStream;
             _toHost = _socat.StandardInput.BaseStream;
+            _pluggedInAt.Add(link);
 
-            for (int i = 0; i < 100 && !File.Exists(_port); i++) Thread.Sleep(50);
-            Directory.CreateDirectory(Path.GetDirectoryName(_byIdLink));
-            File.Delete(_byIdLink);
-            Syscall.symlink(_port, _byIdLink);
-            Console.WriteLine("ready {0} {1} {2}", _model, _port, _byIdLink);
+            for (int i = 0; i < 100 && !File.Exists(link); i++) Thread.Sleep(50);
         }
 
-        void Unplug()
+        /* Unplugs; stopped, it plugs in no more */
+        void Unplug(bool stop)
         {
             lock (this)
             {
+                _stopped |= stop;
                 if (_socat == null) return;
-                File.Delete(_byIdLink);
-                File.Delete(_port);
+                for (int i = _pluggedInAt.Count - 1; i >= 0; i--) File.Delete(_pluggedInAt[i]);
+                _pluggedInAt.Clear();
                 try { _socat.Kill(); } catch (Exception) { }
                 _socat = null;
                 Console.WriteLine("unplugged");
@@ -174,7 +221,8 @@ namespace EvdavioInstrumentStandIn
             Send("#TransactionDone");
         }
 
-        void Run()
+        /* Answers messages; true when the instrument has left the serial line for its bootloader */
+        bool Run()
         {
             try
             {
@@ -188,13 +236,73 @@ namespace EvdavioInstrumentStandIn
                     for (int i = 0; i < length; i++) payload.Append((char)ReadByte());
                     ReadByte();
                     Console.WriteLine("received message {0} \"{1}\"", message, payload);
-                    if (!Answer(message, payload.ToString())) return;
+                    if (!Answer(message, payload.ToString())) break;
                 }
             }
             catch (EndOfStreamException)
             {
-                // socat is gone
+                return false; // socat is gone
             }
+            Unplug(false);
+            return true;
+        }
+
+        /* Answers the bootloader's reports. HidSharp writes 65 bytes: report ID 0, command, memory, address (4 bytes,
+         * little endian), data length, data. Each answer is 64 bytes: command, status (0 = done), address, length, data.
+         * True on JMP_TO_APP, when the instrument has left the bootloader */
+        bool RunBootloader()
+        {
+            var report = new byte[HID_REPORT_LENGTH + 1];
+            try
+            {
+                while (true)
+                {
+                    for (int i = 0; i < report.Length; i++) report[i] = (byte)ReadByte();
+                    byte command = report[1], memoryNumber = report[2];
+                    uint address = BitConverter.ToUInt32(report, 3);
+                    SortedDictionary<uint, byte> memory = memoryNumber > 0 && memoryNumber < _memories.Length ? _memories[memoryNumber] : null;
+                    var answer = new byte[HID_REPORT_LENGTH];
+                    answer[0] = command;
+                    switch (command)
+                    {
+                        case 1: // GET_VERSION
+                            Version version = Version.Parse(Option("bootloader-version", "1.0"));
+                            answer[7] = (byte)version.Major;
+                            answer[8] = (byte)version.Minor;
+                            break;
+                        case 2 when memory != null: // ERASE
+                            memory.Clear();
+                            PrintMemories();
+                            break;
+                        case 3 when memory != null: // PROGRAM
+                            for (int i = 0; i < report[7]; i++) memory[address + (uint)i] = report[8 + i];
+                            PrintMemories();
+                            break;
+                        case 4: // JMP_TO_APP
+                            break;
+                        default:
+                            answer[1] = 1;
+                            break;
+                    }
+                    Array.Copy(report, 3, answer, 2, 5);
+                    _toHost.Write(answer, 0, answer.Length);
+                    _toHost.Flush();
+                    if (command == 4) break;
+                }
+            }
+            catch (EndOfStreamException)
+            {
+                return false; // socat is gone
+            }
+            Console.WriteLine("jump to application");
+            Thread.Sleep(500);
+            Unplug(false);
+            return true;
+        }
+
+        void PrintMemories()
+        {
+            Console.WriteLine("{0} holds {1} bytes, {2} holds {3} bytes", MemoryNames[1], _memories[1].Count, MemoryNames[2], _memories[2].Count);
         }
 
         /* Answers one message; false when the instrument leaves the serial line */
@@ -324,9 +432,22 @@ namespace EvdavioInstrumentStandIn
             while ((value = ReadByte()) != ESC)
             {
                 passedOn.Append((char)value);
-                if (updateMode && passedOn.ToString().EndsWith("DFU\r\n")) Console.WriteLine("Bluetooth module DFU started");
+                if (updateMode && passedOn.ToString().EndsWith("DFU\r\n")) ReceiveDfu();
             }
             Console.WriteLine("passed on to the Bluetooth link: \"{0}\"", passedOn);
+        }
+
+        /* The Bluetooth module's DFU takes the image that EvdavioBcspDfu writes, until the instrument is unplugged */
+        void ReceiveDfu()
+        {
+            Console.WriteLine("Bluetooth module DFU started");
+            var buffer = new byte[4096];
+            for (int received = 0, count; (count = _fromHost.Read(buffer, 0, buffer.Length)) > 0; )
+            {
+                received += count;
+                Console.WriteLine("Bluetooth module DFU received {0} bytes", received);
+            }
+            throw new EndOfStreamException();
         }
     }
 }
