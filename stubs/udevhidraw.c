@@ -34,8 +34,7 @@ struct udev_enumerate
 
 struct udev_device
 {
-    int refCount;
-    char *syspath, *devnode;
+    char *devnode;
     char *attributes; /* the file's lines, each ended by a 0, then an empty one */
 };
 
@@ -47,7 +46,6 @@ struct udev_monitor
 static int udevContext;
 
 void *udev_new(void) { return &udevContext; }
-void *udev_ref(void *udev) { return udev; }
 void *udev_unref(void *udev) { (void)udev; return NULL; }
 
 /* Nothing plugs in behind HidSharp's back: its monitor's fd never becomes readable */
@@ -61,7 +59,6 @@ struct udev_monitor *udev_monitor_new_from_netlink(void *udev, const char *name)
 int udev_monitor_filter_add_match_subsystem_devtype(struct udev_monitor *monitor, const char *subsystem, const char *devtype) { (void)monitor; (void)subsystem; (void)devtype; return 0; }
 int udev_monitor_enable_receiving(struct udev_monitor *monitor) { (void)monitor; return 0; }
 int udev_monitor_get_fd(struct udev_monitor *monitor) { return monitor->fds[0]; }
-void *udev_monitor_receive_device(struct udev_monitor *monitor) { (void)monitor; return NULL; }
 void *udev_monitor_unref(struct udev_monitor *monitor)
 {
     close(monitor->fds[0]);
@@ -71,8 +68,6 @@ void *udev_monitor_unref(struct udev_monitor *monitor)
 }
 
 struct udev_enumerate *udev_enumerate_new(void *udev) { (void)udev; return calloc(1, sizeof(struct udev_enumerate)); }
-struct udev_enumerate *udev_enumerate_ref(struct udev_enumerate *enumerate) { return enumerate; }
-int udev_enumerate_add_match_parent(struct udev_enumerate *enumerate, struct udev_device *parent) { (void)enumerate; (void)parent; return 0; }
 int udev_enumerate_add_match_subsystem(struct udev_enumerate *enumerate, const char *subsystem)
 {
     enumerate->matchesHidraw = strcmp(subsystem, "hidraw") == 0;
@@ -122,8 +117,6 @@ struct udev_device *udev_device_new_from_syspath(void *udev, const char *syspath
     if (length < 4 || strcmp(syspath + length - 4, ".usb") != 0 || !(file = fopen(syspath, "r"))) return NULL;
 
     struct udev_device *device = calloc(1, sizeof *device);
-    device->refCount = 1;
-    device->syspath = strdup(syspath);
     device->devnode = strndup(syspath, length - 4);
     device->attributes = calloc(1, 1);
     char line[LINE_LENGTH];
@@ -139,13 +132,10 @@ struct udev_device *udev_device_new_from_syspath(void *udev, const char *syspath
     return device;
 }
 
-void *udev_device_new_from_subsystem_sysname(void *udev, const char *subsystem, const char *sysname) { (void)udev; (void)subsystem; (void)sysname; return NULL; }
-struct udev_device *udev_device_ref(struct udev_device *device) { device->refCount++; return device; }
 void *udev_device_unref(struct udev_device *device)
 {
-    if (device && --device->refCount == 0)
+    if (device)
     {
-        free(device->syspath);
         free(device->devnode);
         free(device->attributes);
         free(device);
@@ -154,7 +144,6 @@ void *udev_device_unref(struct udev_device *device)
 }
 
 const char *udev_device_get_devnode(struct udev_device *device) { return device->devnode; }
-const char *udev_device_get_syspath(struct udev_device *device) { return device->syspath; }
 int udev_device_get_is_initialized(struct udev_device *device) { (void)device; return 1; }
 
 /* The plugged-in device is its own USB device, on no hub */
