@@ -63,7 +63,6 @@ namespace EvdavioInstrumentStandIn
         const int HID_REPORT_LENGTH = 64;
         // vendor-defined page: one 64-byte input and one 64-byte output report, no report ID
         const string BOOTLOADER_REPORT_DESCRIPTOR = "06 00 FF 09 01 A1 01 19 01 29 40 15 00 26 FF 00 75 08 95 40 81 02 19 01 29 40 91 02 C0";
-        static readonly string[] MemoryNames = { "", "PIC_FLASH", "DSP_FLASH" };
         static readonly string[] CodecNames = { "", "SBC", "APTX", "AAC", "MP3", "NB", "WB", "APTXHD" };
         static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
@@ -302,7 +301,7 @@ namespace EvdavioInstrumentStandIn
 
         void PrintMemories()
         {
-            Console.WriteLine("{0} holds {1} bytes, {2} holds {3} bytes", MemoryNames[1], _memories[1].Count, MemoryNames[2], _memories[2].Count);
+            Console.WriteLine("PIC_FLASH holds {0} bytes, DSP_FLASH holds {1} bytes", _memories[1].Count, _memories[2].Count);
         }
 
         /* Answers one message; false when the instrument leaves the serial line */
