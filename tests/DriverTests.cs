@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using BTC4148DotNetInterface;
 using BTC4149DotNetInterface;
 using Xunit;
@@ -179,6 +180,33 @@ namespace Tests
 
                 control.CloseAllOpenBtConnections();
                 Assert.Empty(control.GetOpenBtConnections());
+            }
+        }
+
+        /* Runs a call that the instrument does not answer: it must end within ten seconds; the task tells how it ended */
+        static Task<object> Unanswered(Func<object> call)
+        {
+            Task<object> task = Task.Run(call);
+            Assert.True(((IAsyncResult)task).AsyncWaitHandle.WaitOne(10000), "the call still waits for the instrument");
+            return task;
+        }
+
+        [Theory, InlineData("BTC-4148")]
+        public void CallsThatGetNoAnswerEndAtThePortsReadTimeout(string model)
+        {
+            using (var standIn = new InstrumentStandIn(model, "/dev/ttyACM0", Nearby))
+            {
+                var control = Open(model, standIn);
+                // in terminal mode the instrument passes the frames on to the Bluetooth link and answers none
+                control.SetBluetoothTerminalMode(Value(control, "BluetoothTerminalModeEnum", "ASCII"));
+                control.GetInstrumentSerialPort().ReadTimeout = 300;
+
+                Assert.IsType<TimeoutException>(Unanswered(() => { control.SetBluetoothName("Unanswered"); return null; }).Exception.InnerException);
+                Assert.Equal("Invalid", Unanswered(() => control.ConnectToBluetoothDevice("00025B0A1B2C", Value(control, "BluetoothProfile", "A2DP"))).Result.ToString());
+                Assert.IsType<TimeoutException>(Unanswered(() => control.GetPairedDevicesList()).Exception.InnerException);
+                Assert.IsType<TimeoutException>(Unanswered(() => control.GetOpenBtConnections()).Exception.InnerException);
+                Assert.IsType<TimeoutException>(Unanswered(() => control.ScanForBluetoothDevices(1)).Exception.InnerException);
+                Assert.Equal(300, control.GetInstrumentSerialPort().ReadTimeout);
             }
         }
 

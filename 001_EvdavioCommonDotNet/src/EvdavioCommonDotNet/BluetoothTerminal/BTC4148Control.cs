@@ -354,38 +354,43 @@ namespace BTC4148DotNetInterface
             int consoleCursorX = System.Console.CursorLeft;
             int consoleCursorY = System.Console.CursorTop;
             
-            // request pixel data pixel-by-pixel
-            for (int yPos = 0; yPos < height; yPos++)
+            try
             {
-                int percentComplete = (int)(((double)yPos / (double)height) * 100);
-
-                try
+                // request pixel data pixel-by-pixel
+                for (int yPos = 0; yPos < height; yPos++)
                 {
-                    System.Console.SetCursorPosition(consoleCursorX, consoleCursorY);
-                    System.Console.Write("{0} %", percentComplete );
-                }
-                catch (Exception exception)
-                {
-                    // eat any exceptions
-                }
+                    int percentComplete = (int)(((double)yPos / (double)height) * 100);
 
-                for (int xPos = 0; xPos < width; xPos++)
-                {
-                    UInt16 pixelIntensity = this.GetPixelValueFromInstrument(xPos, yPos);
-
-                    // any lit pixel is shown as white, an unlit one as black
-                    Color pixelColor = Color.Black;
-                    if (pixelIntensity > 0)
+                    try
                     {
-                        pixelColor = Color.White;
+                        System.Console.SetCursorPosition(consoleCursorX, consoleCursorY);
+                        System.Console.Write("{0} %", percentComplete );
+                    }
+                    catch (Exception exception)
+                    {
+                        // eat any exceptions
                     }
 
-                    bitmap.SetPixel(xPos, yPos, pixelColor );
+                    for (int xPos = 0; xPos < width; xPos++)
+                    {
+                        UInt16 pixelIntensity = this.GetPixelValueFromInstrument(xPos, yPos);
+
+                        // any lit pixel is shown as white, an unlit one as black
+                        Color pixelColor = Color.Black;
+                        if (pixelIntensity > 0 && pixelIntensity != 0xFFFF)
+                        {
+                            pixelColor = Color.White;
+                        }
+
+                        bitmap.SetPixel(xPos, yPos, pixelColor );
+                    }
                 }
             }
-
-            // reset instrument back to 'normal' mode
-            SetScreenCaptureState(false);
+            finally
+            {
+                // reset instrument back to 'normal' mode
+                SetScreenCaptureState(false);
+            }
 
             try
             {
@@ -410,12 +415,14 @@ namespace BTC4148DotNetInterface
             try
             {
                 System.Console.WriteLine("Saving screen image to: {0}", filename);
-                bitmap.Save(filename);
+                bitmap.Save(filename, ImageFormat.Bmp);
             }
             catch( Exception exception )
             {
                 System.Console.WriteLine("ERROR - unable to create file: {0}", filename);
             }
+
+            bitmap.Dispose();
         }
 
         private void SetScreenCaptureState(bool newState)
@@ -595,7 +602,22 @@ namespace BTC4148DotNetInterface
             _instrumentSerialPort.DiscardInBuffer();
             _instrumentSerialPort.Write(queryCommand.ToString());
 
-            List<BtDeviceInfo> resultList = _getListOfDetectedDevicesFromInstrument(_instrumentSerialPort);
+            // the instrument reports what it finds while it scans, so a reply may take timeout_sec longer
+            int readTimeout = _instrumentSerialPort.ReadTimeout;
+            if (readTimeout != SerialPort.InfiniteTimeout)
+            {
+                _instrumentSerialPort.ReadTimeout = readTimeout + timeout_sec * 1000;
+            }
+
+            List<BtDeviceInfo> resultList;
+            try
+            {
+                resultList = _getListOfDetectedDevicesFromInstrument(_instrumentSerialPort);
+            }
+            finally
+            {
+                _instrumentSerialPort.ReadTimeout = readTimeout;
+            }
 
             return resultList;
         }
@@ -729,7 +751,7 @@ namespace BTC4148DotNetInterface
                         string[] tokens = response.Split(';');
 
                         string macAddress = tokens[0];
-                        string friendlyName = tokens[1];
+                        string friendlyName = tokens.Length > 1 ? tokens[1] : "";
 
                         devInfo = new BtDeviceInfo(macAddress, friendlyName);
 
@@ -738,7 +760,9 @@ namespace BTC4148DotNetInterface
                 }
                 catch (Exception exception)
                 {
-                    // do nothing
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (response == null) throw;
                 }
             }
 
@@ -800,7 +824,9 @@ namespace BTC4148DotNetInterface
                 }
                 catch (Exception exception)
                 {
-                    // do nothing
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (response == null) throw;
                 }
             }
 
@@ -870,7 +896,9 @@ namespace BTC4148DotNetInterface
                 }
                 catch (Exception exception)
                 {
-                    // do nothing
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (response == null) throw;
                 }
             }
 
@@ -925,7 +953,8 @@ namespace BTC4148DotNetInterface
                 }
                 catch (Exception exception)
                 {
-                    // do nothing
+                    // no status within the port's read timeout, or the port is gone: the status stays Invalid
+                    timeToExit = true;
                 }
             }
 
@@ -1129,7 +1158,8 @@ namespace BTC4148DotNetInterface
                 }
                 catch (Exception exception)
                 {
-                    // do nothing
+                    // no TransactionDone within the port's read timeout, or the port is gone: the caller must know
+                    throw;
                 }
             }
         }
