@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using BQC4149DotNetInterface;
 using LorraVia;
@@ -55,6 +56,9 @@ namespace Tests
                 Assert.False(find("buttonScanForInstrument").Enabled);
                 Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioCsrFw_11_2.dfu")));
                 Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvdavioBcspDfu.exe")));
+
+                // the form's resolver of embedded assemblies leaves any other one unresolved
+                Assert.Throws<FileNotFoundException>(() => Assembly.Load("LorraViaDoesNotEmbedThis"));
             }
         }
 

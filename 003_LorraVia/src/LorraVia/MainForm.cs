@@ -125,6 +125,7 @@ namespace LorraVia
                 string dllName = "LorraVia.Resources." + new AssemblyName(eventArgs.Name).Name + ".dll";
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(dllName))
                 {
+                    if (stream == null) return null;
                     var data = new byte[stream.Length];
                     stream.Read(data, 0, data.Length);
                     return Assembly.Load(data);
@@ -232,7 +233,7 @@ namespace LorraVia
                 _detectedModelString = getModelString(_evdavioDeviceSerialPort);
                 if (!String.IsNullOrEmpty(_detectedModelString))
                 {
-                    _detectedModelString = _detectedModelString.Substring(_detectedModelString.IndexOf('=') + 1);
+                    _detectedModelString = _detectedModelString.Substring(_detectedModelString.IndexOf('=') + 1).Trim();
                     textBoxModel.Text = _detectedModelString;
                 }
 
@@ -247,7 +248,7 @@ namespace LorraVia
                 if (!String.IsNullOrEmpty(_detectedSwVerString))
                 {
                     _detectedSwVerString = _detectedSwVerString.Substring(_detectedSwVerString.IndexOf('=') + 1);
-                    _detectedModelString = _detectedModelString.Trim();
+                    _detectedSwVerString = _detectedSwVerString.Trim();
                     textBoxFwVer.Text = _detectedSwVerString;
                 }
 
@@ -393,7 +394,7 @@ namespace LorraVia
         {
             // EvdavioBcspDfu PortName UpgradeFileName
 
-            if (_evdavioDeviceSerialPort != null && !_evdavioDeviceSerialPort.IsOpen)
+            if (_evdavioDeviceSerialPort != null && _evdavioDeviceSerialPort.IsOpen)
             {
                 _evdavioDeviceSerialPort.Close();
                 Thread.Sleep(500);
@@ -406,7 +407,7 @@ namespace LorraVia
             _dfuProcessStartInfo.RedirectStandardInput = true;
             _dfuProcessStartInfo.RedirectStandardError = true;
             _dfuProcessStartInfo.UseShellExecute = false;
-            _dfuProcessStartInfo.Arguments = serialPortName + " " + _outputDfuFilePathName;
+            _dfuProcessStartInfo.Arguments = serialPortName + " \"" + _outputDfuFilePathName + "\"";
             _dfuProcessStartInfo.FileName = _outputEvdavioBcspFilePathName;
 
             _dfuProcess = new Process();
@@ -504,7 +505,7 @@ namespace LorraVia
                 errorMessage.AppendLine(e.Message);
                 errorMessage.AppendLine("Press OK to exit application.");
                 MessageBox.Show(errorMessage.ToString(), "Communication Error", MessageBoxButtons.OK);
-                Application.Exit();
+                Environment.Exit(-1);
             }
         }
 
@@ -524,7 +525,7 @@ namespace LorraVia
                 errorMessage.AppendLine(e.Message);
                 errorMessage.AppendLine("Press OK to exit application.");
                 MessageBox.Show(errorMessage.ToString(), "Communication Error", MessageBoxButtons.OK);
-                Application.Exit();
+                Environment.Exit(-1);
             }
 
             return returnString;
@@ -579,11 +580,11 @@ namespace LorraVia
                 // put this 20 count delay.  it seems to fix a initial USB HID communication that occurs when the bootloader is in this window.
                 // the symptom is that a USB HID read will fail with a allocation error.
                 // in adding the delay this problem hasn't been observed again - though there is no smoking gun that this is the actual fix.
-                int extraDelayCountdown = 20000;
+                int extraDelayCountdown = 20;
                 while (extraDelayCountdown > 0)
                 {
                     extraDelayCountdown--;
-                    System.Threading.Thread.Sleep(1);
+                    System.Threading.Thread.Sleep(1000);
                 }
             }
 
@@ -760,7 +761,7 @@ namespace LorraVia
 
                 progressBarDownload.Enabled = true;
                 progressBarDownload.Minimum = 0;
-                int timeoutMultiplier = 0;
+                int timeoutMultiplier = (int)TIMER_TICKS_PER_SECOND;
                 progressBarDownload.Maximum = ((int)_rebootTimeLimit.TotalSeconds) * timeoutMultiplier;
                 progressBarDownload.Value = 0;
                 _rebootStartTime = System.DateTime.Now;
