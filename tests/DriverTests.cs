@@ -191,7 +191,7 @@ namespace Tests
             return task;
         }
 
-        [Theory, InlineData("BTC-4148")]
+        [Theory, InlineData("BTC-4148"), InlineData("BTC-4149")]
         public void CallsThatGetNoAnswerEndAtThePortsReadTimeout(string model)
         {
             using (var standIn = new InstrumentStandIn(model, "/dev/ttyACM0", Nearby))

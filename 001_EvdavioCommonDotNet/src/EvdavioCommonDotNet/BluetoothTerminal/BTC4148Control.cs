@@ -332,6 +332,11 @@ namespace BTC4148DotNetInterface
             // split into tokens, using comma as delimiter
             char[] charArr = new char[] { ',' };
             string[] tokens = trimmedResponse.Split(charArr);
+            if (tokens.Length < 3)
+            {
+                System.Console.WriteLine("ERROR - unable to get the screen image format: {0}", query);
+                return;
+            }
 
             // get height & width as 32-bit signed int
             // ignore format for now since it's already known

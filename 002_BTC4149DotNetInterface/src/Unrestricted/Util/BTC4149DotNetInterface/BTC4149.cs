@@ -316,7 +316,10 @@ namespace BTC4149DotNetInterface
                 {
                     string responseString = this._instrumentSerialPort.ReadTo(":");
                     int equalsCharIndex = responseString.IndexOf('=');
-                    int.TryParse(responseString.Substring(equalsCharIndex + 1), out rssiLevel);
+                    if (!int.TryParse(responseString.Substring(equalsCharIndex + 1), out rssiLevel))
+                    {
+                        rssiLevel = -127;   // error flag
+                    }
                 }
                 catch (System.Exception)
                 {
@@ -547,6 +550,11 @@ namespace BTC4149DotNetInterface
             int equalCharIndex = responseString.IndexOf('=');
             string stringBetweenEqualAndColon = responseString.Substring(equalCharIndex + 1);
             string[] parameters= stringBetweenEqualAndColon.Split(',');
+            if (parameters.Length < 3)
+            {
+                System.Console.WriteLine("ERROR - unable to get the screen image format: {0}", responseString);
+                return;
+            }
 
             int screenWidthX = int.Parse(parameters[0]);
             int screenHeightY = int.Parse(parameters[1]);
@@ -561,52 +569,57 @@ namespace BTC4149DotNetInterface
             int currCursorLeftPosition = System.Console.CursorLeft;
             int currCursorTopPosition = System.Console.CursorTop;
 
-            for (int y = 0; y < screenHeightY; y++)
+            try
             {
-                int percentComplete = (int)((double)y / (double)screenHeightY * 100.0);
+                for (int y = 0; y < screenHeightY; y++)
+                {
+                    int percentComplete = (int)((double)y / (double)screenHeightY * 100.0);
                 
-                // In case we are redirecting stdout to a log file, bail if it errors out
-                try
-                {
-                    System.Console.SetCursorPosition(currCursorLeftPosition, currCursorTopPosition);
-                    System.Console.Write("{0} %", percentComplete);
-                }
-                catch(System.Exception)
-                {
-                    //ignore
-                }
-                
-
-                for (int x = 0; x < screenWidthX; x++)
-                {
-                    ushort pixelValue = GetPixelValueFromInstrument(x, y);
-                    System.Drawing.Color pixelColor = System.Drawing.Color.Black;
-
-                    if (1 == screenFormat)
+                    // In case we are redirecting stdout to a log file, bail if it errors out
+                    try
                     {
-                        // One bit black/white pixels
-                        if (pixelValue > 0)
+                        System.Console.SetCursorPosition(currCursorLeftPosition, currCursorTopPosition);
+                        System.Console.Write("{0} %", percentComplete);
+                    }
+                    catch(System.Exception)
+                    {
+                        //ignore
+                    }
+                
+
+                    for (int x = 0; x < screenWidthX; x++)
+                    {
+                        ushort pixelValue = GetPixelValueFromInstrument(x, y);
+                        System.Drawing.Color pixelColor = System.Drawing.Color.Black;
+
+                        if (1 == screenFormat)
                         {
-                            pixelColor = System.Drawing.Color.White;
+                            // One bit black/white pixels
+                            if (pixelValue > 0)
+                            {
+                                pixelColor = System.Drawing.Color.White;
+                            }
                         }
-                    }
-                    else
-                    {
-                        // five bit red, six bit green, five bit blue pixels
-                        byte redByte = (byte)((pixelValue & 0xF800) >> 8);
-                        byte greenByte = (byte)((pixelValue & 0x07E0) >> 3);
-                        byte blueByte = (byte)((pixelValue & 0x001F) << 3);
+                        else
+                        {
+                            // five bit red, six bit green, five bit blue pixels
+                            byte redByte = (byte)((pixelValue & 0xF800) >> 8);
+                            byte greenByte = (byte)((pixelValue & 0x07E0) >> 3);
+                            byte blueByte = (byte)((pixelValue & 0x001F) << 3);
 
-                        pixelColor = System.Drawing.Color.FromArgb(redByte, greenByte, blueByte);
-                    }
+                            pixelColor = System.Drawing.Color.FromArgb(redByte, greenByte, blueByte);
+                        }
 
-                    screenBitmap.SetPixel(x, y, pixelColor);
+                        screenBitmap.SetPixel(x, y, pixelColor);
 
-                } // for (int x = ...)
+                    } // for (int x = ...)
 
-            } // for (int y = ...)
-
-            SetScreenCaptureState(false);
+                } // for (int y = ...)
+            }
+            finally
+            {
+                SetScreenCaptureState(false);
+            }
 
             try
             {
@@ -629,12 +642,14 @@ namespace BTC4149DotNetInterface
             try
             {
                 System.Console.WriteLine("Saving screen image to: {0}", filename);
-                screenBitmap.Save(filename);
+                screenBitmap.Save(filename, System.Drawing.Imaging.ImageFormat.Bmp);
             }
             catch (System.Exception)
             {
                 System.Console.WriteLine("ERROR - unable to create file: {0}", filename);
             }
+
+            screenBitmap.Dispose();
 
 
         } // SaveScreenCaptureToFile(...)
@@ -736,6 +751,7 @@ namespace BTC4149DotNetInterface
             catch (System.Exception)
             {
                 System.Console.WriteLine("ERROR - unable to get pixel {0}, {1}", x, y);
+                return 0;
             }
 
             int equalCharIndex = responseString.IndexOf('=');
@@ -822,7 +838,21 @@ namespace BTC4149DotNetInterface
             this._instrumentSerialPort.DiscardInBuffer();
             this._instrumentSerialPort.Write(outboundString.ToString());
 
-            deviceList = _getListOfDetectedDevicesFromInstrument(this._instrumentSerialPort);
+            // the instrument reports what it finds while it scans, so a reply may take timeout_sec longer
+            int readTimeout = this._instrumentSerialPort.ReadTimeout;
+            if (SerialPort.InfiniteTimeout != readTimeout)
+            {
+                this._instrumentSerialPort.ReadTimeout = readTimeout + timeout_sec * 1000;
+            }
+
+            try
+            {
+                deviceList = _getListOfDetectedDevicesFromInstrument(this._instrumentSerialPort);
+            }
+            finally
+            {
+                this._instrumentSerialPort.ReadTimeout = readTimeout;
+            }
 
             return (deviceList);
         } // ScanForBluetoothDevices(...)
@@ -946,7 +976,7 @@ namespace BTC4149DotNetInterface
                         // token[0] = BdAddress (first index into array)
                         // token[1] = device name string (second index into array)
                         string btAddress = tokens[0];
-                        string devFriendlyName = tokens[1];
+                        string devFriendlyName = tokens.Length > 1 ? tokens[1] : "";
 
                         BtDeviceInfo detectedDevice = new BtDeviceInfo(btAddress, devFriendlyName);
                         pairedDevicesList.Add(detectedDevice);
@@ -956,7 +986,9 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-                    //ignore
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (null == responseString) throw;
                 }
 
             } // while (!transactionDone)
@@ -1026,7 +1058,9 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (null == responseString) throw;
                 }
 
 
@@ -1124,7 +1158,9 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-
+                    // a line that can't be parsed is skipped; a read that fails (no reply within the port's
+                    // read timeout, or the port is gone) ends the list
+                    if (null == responseString) throw;
                 }
 
             } // while (!transactionDone)
@@ -1186,7 +1222,8 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-                    //ignore
+                    // no status within the port's read timeout, or the port is gone: the status stays Invalid
+                    transactionDone = true;
                 }
 
             } // while (!transactionDone)
@@ -1464,7 +1501,8 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-                    //ignore
+                    // no TransactionDone within the port's read timeout, or the port is gone: the caller must know
+                    throw;
                 }
 
             } // while (!transactionDone)
