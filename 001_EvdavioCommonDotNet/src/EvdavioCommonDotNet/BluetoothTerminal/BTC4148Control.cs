@@ -549,7 +549,7 @@ namespace BTC4148DotNetInterface
                 catch (Exception)
                 {
                     // if this fails, don't continue
-                    return;
+                    throw;
                 }
             }
 
@@ -577,11 +577,20 @@ namespace BTC4148DotNetInterface
 
             queryCommand.Append(':');
 
-            _instrumentSerialPort.DiscardInBuffer();
             try
             {
+                _instrumentSerialPort.DiscardInBuffer();
                 _instrumentSerialPort.Write(queryCommand.ToString());
+            }
+            catch (Exception)
+            {
+                // the new mode was not sent, and the ESC above has ended any terminal mode
+                this._instrumentInBluetoothTerminalMode = false;
+                throw;
+            }
 
+            try
+            {
                 // wait for TransactionDone message, with a timeout
                 this._waitForInstrumentToReportTransactionDone();
             }
@@ -682,7 +691,7 @@ namespace BTC4148DotNetInterface
             _instrumentSerialPort.Write(queryCommand.ToString());
 
             string queryResult = _instrumentSerialPort.ReadTo(":");
-            if (!string.IsNullOrEmpty(queryResult))
+            if (!string.IsNullOrEmpty(queryResult) && queryResult.Contains("<"))
             {
                 // start at the first '<'
                 int indexOfCloseAngleBrace = queryResult.IndexOf('<');

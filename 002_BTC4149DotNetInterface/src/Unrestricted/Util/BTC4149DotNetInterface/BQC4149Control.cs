@@ -69,11 +69,20 @@ namespace BQC4149DotNetInterface
             Char modeChar = (Char)('0' + (int)newTerminalMode - 1);
             this._instrumentInBluetoothTerminalMode = (newTerminalMode != BluetoothTerminalModeEnum.OFF);
 
-            _instrumentSerialPort.DiscardInBuffer();
             try
             {
+                _instrumentSerialPort.DiscardInBuffer();
                 _instrumentSerialPort.Write("#" + msgNumChar + "1" + modeChar + ":");
+            }
+            catch (Exception)
+            {
+                // the new mode was not sent, and the ESC above has ended any terminal mode
+                this._instrumentInBluetoothTerminalMode = false;
+                throw;
+            }
 
+            try
+            {
                 // wait for TransactionDone message
                 while (!_instrumentSerialPort.ReadTo(":").Contains("TransactionDone"))
                 {

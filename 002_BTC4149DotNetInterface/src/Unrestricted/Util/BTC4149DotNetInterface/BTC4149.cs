@@ -776,7 +776,7 @@ namespace BTC4149DotNetInterface
                 }
                 catch (System.Exception)
                 {
-                    return;
+                    throw;
                 }
             }            
 
@@ -805,12 +805,20 @@ namespace BTC4149DotNetInterface
             }
 
             outboundString.Append(':');
-            this._instrumentSerialPort.DiscardInBuffer();
+            try
+            {
+                this._instrumentSerialPort.DiscardInBuffer();
+                this._instrumentSerialPort.Write(outboundString.ToString());
+            }
+            catch (System.Exception)
+            {
+                // The new mode was not sent, and the ESC above has ended any terminal mode
+                _instrumentInBluetoothTerminalMode = false;
+                throw;
+            }
             
             try
             {
-                this._instrumentSerialPort.Write(outboundString.ToString());
-
                 _waitForInstrumentToReportTransactionDone();
             }
             catch (System.Exception)
@@ -909,7 +917,7 @@ namespace BTC4149DotNetInterface
 
             string responseString = this._instrumentSerialPort.ReadTo(":");
            
-            if (!String.IsNullOrEmpty(responseString))
+            if (!String.IsNullOrEmpty(responseString) && responseString.Contains("<"))
             {
                 // We can ignore everything before the first left bracket
                 int charIdx = responseString.IndexOf('<');
