@@ -11,12 +11,4 @@ namespace BTC4149DotNetInterface
         public string MacAddress { get; private set; }
         public string FriendlyName { get; private set; }
     }
-
-    public class BtConnectionInfo
-    {
-        public string RemoteDeviceBtAddress;
-        public string ProfileText;
-        public string CodecText;
-        public string SampleRate;
-    }
 }
