@@ -174,7 +174,7 @@ namespace BTC4148DotNetInterface
 
         public string GetBtModuleFwVerString()
         {
-            Char msgNumChar = 'Y';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_BT_FW_VERSION + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -206,7 +206,7 @@ namespace BTC4148DotNetInterface
 
         public void SetBluetoothName(string friendlyName)
         {
-            Char msgNumChar = 'G';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_BT_NAME + 0x30);
             String trimmedName;
 
             if (friendlyName.Length > Btc4148Limits.BT_FRIENDLY_NAME_LENGTH)
@@ -240,7 +240,7 @@ namespace BTC4148DotNetInterface
 
         public void RestoreFactoryDefaults()
         {
-            Char msgNumChar = '9';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_RESTORE_FACTORY_DEFAULTS + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -257,7 +257,7 @@ namespace BTC4148DotNetInterface
 
         public void SaveCurrentSettingsAsPowerOnDefaults()
         {
-            Char msgNumChar = ':';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SAVE_DEFAULTS + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -274,7 +274,7 @@ namespace BTC4148DotNetInterface
 
         public void SetRearPanelDataSource(RearPanelDataSourceEnum newSource)
         {
-            Char msgNumChar = 'D';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_DATA_REAR_PANEL_DATA_SOURCE + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -292,7 +292,7 @@ namespace BTC4148DotNetInterface
 
         public void SetRearPanelSampleRate(SampleRateEnum newFs)
         {
-            Char msgNumChar = '[';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_REAR_PANEL_AUDIO_SAMPLING_RATE + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -432,7 +432,7 @@ namespace BTC4148DotNetInterface
 
         private void SetScreenCaptureState(bool newState)
         {
-            Char msgNumChar = '?';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_SCREEN_CAPTURE_STATE + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -458,7 +458,7 @@ namespace BTC4148DotNetInterface
 
         private string QueryScreenImageFormatFromInstrument()
         {
-            const Char msgNumChar = '@';
+            const Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_SCREEN_IMAGE_FORMAT + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -482,7 +482,7 @@ namespace BTC4148DotNetInterface
 
         private UInt16 GetPixelValueFromInstrument(int x, int y)
         {
-            const Char msgNumChar = 'A';
+            const Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_SCREEN_PIXEL + 0x30);
 
             // each coordinate is sent as exactly three digits
             string xString = x.ToString("D3");
@@ -526,7 +526,7 @@ namespace BTC4148DotNetInterface
 
         public void SetBluetoothTerminalMode(BluetoothTerminalModeEnum newTerminalMode)
         {
-            Char msgNumChar = 'F';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_BT_TERMINAL_MODE + 0x30);
             // let's first just try to disable any terminal mode
             if (_instrumentInBluetoothTerminalMode)
             {
@@ -603,7 +603,7 @@ namespace BTC4148DotNetInterface
 
         public List<BtDeviceInfo> ScanForBluetoothDevices(int timeout_sec)
         {
-            Char msgNumChar = 'K';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_START_BT_INQUIRY + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -638,7 +638,7 @@ namespace BTC4148DotNetInterface
 
         public List<BtConnectionInfo> GetOpenBtConnections()
         {
-            Char msgNumChar = 'T';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_OPEN_LINK_LIST + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -657,7 +657,7 @@ namespace BTC4148DotNetInterface
 
         public List<BtDeviceInfo> GetDetectedDevicesList()
         {
-            Char msgNumChar = 'M';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_DETECTED_DEVICES_LIST + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -678,7 +678,7 @@ namespace BTC4148DotNetInterface
         {
             List<string> resultList = new List<string>();
 
-            Char msgNumChar = 'S';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_PROFILE_CODEC_LIST + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -719,7 +719,7 @@ namespace BTC4148DotNetInterface
         {
             List<BtDeviceInfo> resultList = new List<BtDeviceInfo>();
 
-            Char msgNumChar = 'U';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_GET_PAIR_LIST + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -785,7 +785,7 @@ namespace BTC4148DotNetInterface
 
         public void ClearPairList()
         {
-            Char msgNumChar = 'V';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_CLEAR_PAIR_LIST + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -927,7 +927,7 @@ namespace BTC4148DotNetInterface
             int messageLength = btAddress.Length;
             messageLength++;  // for the profile.
 
-            Char msgNumChar = 'N';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_START_BT_CONNECTION + 0x30);
 
             System.Text.StringBuilder command = new StringBuilder();
 
@@ -977,7 +977,7 @@ namespace BTC4148DotNetInterface
 
         public void CloseAllOpenBtConnections()
         {
-           Char msgNumChar = 'O';
+           Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_DISCONNECT_ALL + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -995,7 +995,7 @@ namespace BTC4148DotNetInterface
 
         public void SetBluetoothRole(BluetoothRole desiredRole)
         {
-            Char msgNumChar = 'P';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_BT_ROLE + 0x30);
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
             queryCommand.Append('#');
@@ -1022,7 +1022,7 @@ namespace BTC4148DotNetInterface
 
         public void SetA2dpAudioState(OnOffEnum newA2dpAudioState)
         {
-            Char msgNumChar = 'W';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_A2DP_AUDIO_STATE + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -1050,7 +1050,7 @@ namespace BTC4148DotNetInterface
 
         public void SetHfpAudioState(OnOffEnum newHfpAudioState)
         {
-            Char msgNumChar = 'X';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_HFP_AUDIO_STATE + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -1078,7 +1078,7 @@ namespace BTC4148DotNetInterface
 
         public void SetBluetoothProfileCodec(BluetoothProfile desiredProfile, BluetoothCodec desiredCodec)
         {
-            Char msgNumChar = 'R';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_PROFILE_CODEC + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -1098,7 +1098,7 @@ namespace BTC4148DotNetInterface
 
         public void ResetBluetoothRadio()
         {
-            Char msgNumChar = 'Z';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_RESET_BT + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -1116,7 +1116,7 @@ namespace BTC4148DotNetInterface
 
         public void SetBluetoothCommandTimeout(int newTimeout)
         {
-            Char msgNumChar = ']';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_BT_COMMAND_TIMEOUT + 0x30);
 
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
@@ -1135,7 +1135,7 @@ namespace BTC4148DotNetInterface
 
         public void SetAvrcpVolume(int newVolume)
         {
-            Char msgNumChar = '_';
+            Char msgNumChar = (Char)((Byte)MessageNumberEnum.MSG_SET_AVRCP_VOLUME + 0x30);
             
             System.Text.StringBuilder queryCommand = new StringBuilder();
 
