@@ -226,11 +226,11 @@ namespace BTC4149DotNetInterface
         public string GetBtModuleFwVerString()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_BT_FW_VERSION;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -258,11 +258,11 @@ namespace BTC4149DotNetInterface
             if (12 == btAddress.Length)
             {
                 MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_BT_LINK_KEY;
-                char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+                char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
                 StringBuilder outboundString = new StringBuilder();
                 outboundString.Append('#');
-                outboundString.Append(btc4147MessageNumber);
+                outboundString.Append(btc4149MessageNumber);
                 outboundString.Append((char)('0' + btAddress.Length));
                 outboundString.Append(btAddress);
                 outboundString.Append(':');
@@ -301,11 +301,11 @@ namespace BTC4149DotNetInterface
             if (12 == btAddress.Length)
             {
                 MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_RSSI;
-                char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+                char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
                 StringBuilder outboundString = new StringBuilder();
                 outboundString.Append('#');
-                outboundString.Append(btc4147MessageNumber);
+                outboundString.Append(btc4149MessageNumber);
                 outboundString.Append((char)('0' + btAddress.Length));
                 outboundString.Append(btAddress);
                 outboundString.Append(':');
@@ -477,11 +477,11 @@ namespace BTC4149DotNetInterface
         public void SaveCurrentSettingsAsPowerOnDefaults()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SAVE_DEFAULTS;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this.sendCommandToInstrument(outboundString.ToString());
@@ -512,11 +512,11 @@ namespace BTC4149DotNetInterface
         public void SetRearPanelSampleRate(SampleRateEnum newFs)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_REAR_PANEL_AUDIO_SAMPLING_RATE;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
 
             switch (newFs)
@@ -657,11 +657,11 @@ namespace BTC4149DotNetInterface
         private void SetScreenCaptureState(bool newState)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_SCREEN_CAPTURE_STATE;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
 
             if (newState)
@@ -685,11 +685,11 @@ namespace BTC4149DotNetInterface
         private String QueryScreenImageFormatFromInstrument()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_SCREEN_IMAGE_FORMAT;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
 
@@ -721,7 +721,7 @@ namespace BTC4149DotNetInterface
         private ushort GetPixelValueFromInstrument(int x, int y)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_SCREEN_PIXEL;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             string xField = x.ToString("D3");
             string yField = y.ToString("D3");
@@ -733,7 +733,7 @@ namespace BTC4149DotNetInterface
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append(pixelStrLength);
             outboundString.Append(indexCommandString);
             outboundString.Append(':');
@@ -833,11 +833,11 @@ namespace BTC4149DotNetInterface
         {
             List<BtDeviceInfo> deviceList = new List<BtDeviceInfo>();
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_START_BT_INQUIRY;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
 
             outboundString.Append('1');
             outboundString.Append((char)timeout_sec);
@@ -868,11 +868,11 @@ namespace BTC4149DotNetInterface
         public List<BtConnectionInfo> GetOpenBtConnections()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_OPEN_LINK_LIST;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -886,11 +886,11 @@ namespace BTC4149DotNetInterface
         {
             List<BtDeviceInfo> deviceList = new List<BtDeviceInfo>();
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_DETECTED_DEVICES_LIST;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -905,11 +905,11 @@ namespace BTC4149DotNetInterface
             List<string> codecList = new List<string>();
 
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_PROFILE_CODEC_LIST;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -943,11 +943,11 @@ namespace BTC4149DotNetInterface
             List<BtDeviceInfo> pairedDevicesList = new List<BtDeviceInfo>();
 
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_GET_PAIR_LIST;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -1008,11 +1008,11 @@ namespace BTC4149DotNetInterface
         public void ClearPairList()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_CLEAR_PAIR_LIST;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -1056,9 +1056,9 @@ namespace BTC4149DotNetInterface
                         // Get to the value after the comma char
                         int commaCharIndex = responseString.IndexOf(',') + 1;
 
-                        string dveFriendlyName = responseString.Substring(commaCharIndex);
+                        string devFriendlyName = responseString.Substring(commaCharIndex);
 
-                        BtDeviceInfo detectedDevice = new BtDeviceInfo(btAddress, dveFriendlyName);
+                        BtDeviceInfo detectedDevice = new BtDeviceInfo(btAddress, devFriendlyName);
                         deviceList.Add(detectedDevice);
                     }
 
@@ -1192,11 +1192,11 @@ namespace BTC4149DotNetInterface
             btAddressStrLength++;
 
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_START_BT_CONNECTION;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append((char)('0' + btAddressStrLength));
             outboundString.Append(btAddress);
             outboundString.Append((byte)desiredProfile);
@@ -1247,11 +1247,11 @@ namespace BTC4149DotNetInterface
         public void CloseAllOpenBtConnections()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_DISCONNECT_ALL;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -1265,11 +1265,11 @@ namespace BTC4149DotNetInterface
         public void SetBluetoothRole(BluetoothRole desiredRole)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_BT_ROLE;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
 
             switch (desiredRole)
@@ -1294,11 +1294,11 @@ namespace BTC4149DotNetInterface
         public void SetA2dpAudioState(OnOffEnum newA2dpAudioState)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_A2DP_AUDIO_STATE;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
 
             switch (newA2dpAudioState)
@@ -1373,11 +1373,11 @@ namespace BTC4149DotNetInterface
         public void ResetBluetoothRadio()
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_RESET_BT;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('0');
             outboundString.Append(':');
             this._instrumentSerialPort.DiscardInBuffer();
@@ -1394,11 +1394,11 @@ namespace BTC4149DotNetInterface
         public void SetBluetoothCommandTimeout(int newTimeout)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_BT_COMMAND_TIMEOUT;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
             outboundString.Append((char)newTimeout);
             outboundString.Append(':');
@@ -1413,11 +1413,11 @@ namespace BTC4149DotNetInterface
         public void SetAvrcpVolume(int newVolume)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_AVRCP_VOLUME;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
             outboundString.Append((char)newVolume);
             outboundString.Append(':');
@@ -1431,11 +1431,11 @@ namespace BTC4149DotNetInterface
         public void SetHfpVolume(int newVolume)
         {
             MessageNumberEnum messageEnum = MessageNumberEnum.MSG_SET_HFP_VOLUME;
-            char btc4147MessageNumber = (char)('0' + (byte)messageEnum);
+            char btc4149MessageNumber = (char)('0' + (byte)messageEnum);
 
             StringBuilder outboundString = new StringBuilder();
             outboundString.Append('#');
-            outboundString.Append(btc4147MessageNumber);
+            outboundString.Append(btc4149MessageNumber);
             outboundString.Append('1');
             outboundString.Append((char)newVolume);
             outboundString.Append(':');
