@@ -51,11 +51,11 @@ namespace BTC4148DotNetInterface
 
             var serialPortList = detector.scanForEvdavioDeviceSerialPorts();
 
-            foreach (SerialPort serialPortName in serialPortList)
+            foreach (SerialPort serialPort in serialPortList)
             {
-                if (serialPortName != null)
+                if (serialPort != null)
                 {
-                    string modelString = EvdavioInstrumentInfo.getModelString(serialPortName);
+                    string modelString = EvdavioInstrumentInfo.getModelString(serialPort);
                     if (!string.IsNullOrEmpty(modelString))
                     {
                         modelString = modelString.Substring(modelString.IndexOf('=') + 1);
@@ -66,7 +66,7 @@ namespace BTC4148DotNetInterface
                     if (string.Compare(modelString, "BTC-4148") == 0)
                     {
 
-                        this._instrumentSerialPort = serialPortName;
+                        this._instrumentSerialPort = serialPort;
                         this._instrumentInfo = EvdavioInstrumentInfo.readInstrumentInfo(_instrumentSerialPort);
 
                         return;
@@ -694,8 +694,8 @@ namespace BTC4148DotNetInterface
             if (!string.IsNullOrEmpty(queryResult) && queryResult.Contains("<"))
             {
                 // start at the first '<'
-                int indexOfCloseAngleBrace = queryResult.IndexOf('<');
-                queryResult = queryResult.Substring(indexOfCloseAngleBrace);
+                int indexOfOpenAngleBrace = queryResult.IndexOf('<');
+                queryResult = queryResult.Substring(indexOfOpenAngleBrace);
 
                 // split into tokens, using comma as delimiter
                 char[] charArr = new char[] { ',' };
