@@ -550,7 +550,7 @@ namespace LorraVia
             textBoxStatus.Update();
 
             // wait for device installation to complete
-            int waitMaxSeconds = EVDAVIO_MICROCHIP_HID_BOOTLOADER_USB_PID;
+            int waitMaxSeconds = 60;
 
             progressBarDownload.Enabled = true;
             progressBarDownload.Minimum = 0;
