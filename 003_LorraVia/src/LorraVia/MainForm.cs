@@ -150,7 +150,7 @@ namespace LorraVia
             
             _updateWindowTitleText();
             
-            string targetVersionText = new StringBuilder().Append(PIC_FW_RELEASE_VERSION).ToString();
+            string targetVersionText = PIC_FW_RELEASE_VERSION;
             targetVersionText = targetVersionText.Replace('_', '.');
             if (targetVersionText.StartsWith("v")) targetVersionText = targetVersionText.Remove(0, 1);
             textBoxTargetSystemVer.Text = targetVersionText;
@@ -330,8 +330,6 @@ namespace LorraVia
         private Boolean _productHasResistiveTouchScreen()
         {
             Boolean hasResistiveTouchScreen = false;
-
-            hasResistiveTouchScreen = false;
 
             return hasResistiveTouchScreen;
         }
